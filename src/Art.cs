@@ -155,7 +155,13 @@ namespace BountyBoard
         }
 
         // The board's frame, in board-local space.
-        internal const float W = 1.2f, H = 0.8f, D = 0.045f, CorkZ = 0.028f;
+        internal const float FrameW = 1.2f, FrameH = 0.8f, BoardD = 0.045f, CorkZ = 0.028f;
+        // The margin kept clear round the frame.
+        internal static readonly Vector2 Inset = new Vector2(0.05f, 0.05f);
+        // How deep in front of the wall must be free of interact triggers.
+        internal const float InsetMax = 0.3f;
+        // A standing player's height and radius.
+        internal const float PlayerH = 1.8f, PlayerR = 0.35f;
         internal const float CardW = 0.29f, CardH = 0.40f, HeadW = 0.70f, HeadH = 0.095f;
         // Fixed card slots on the board.
         internal static readonly Vector3[] Cards = new[]

@@ -9,6 +9,12 @@ using Random = System.Random;
 
 namespace BountyBoard;
 
+/// <summary>What a contract asks for. Travels as one byte.</summary>
+internal enum Kind : byte { Scan, Heavy, Early, Vault, Collect }
+
+/// <summary>Where a contract stands. Travels as one byte; a new contract is Open.</summary>
+internal enum CardState : byte { Open, Paid, Void }
+
 /// <summary>
 /// One contract on the board. Progress is tallied from the ship while
 /// landed; early-departure cards settle at take-off, and anything still
@@ -562,6 +568,20 @@ internal static class Contracts
             changed |= Settle(c, CardState.Void);
         if (changed)
             Net.Broadcast();
+    }
+
+    // CONTRACTS in the terminal shows the board, on a cleared screen.
+    [HarmonyPatch(typeof(Terminal), "ParsePlayerSentence"), HarmonyPostfix]
+    private static void OnParsePlayerSentence(Terminal __instance, ref TerminalNode __result)
+    {
+        var text = __instance.screenText.text;
+        var typed = text.Substring(text.Length - Mathf.Min(__instance.textAdded, text.Length)).Trim();
+        if (!typed.Equals("contracts", StringComparison.OrdinalIgnoreCase))
+            return;
+        var node = ScriptableObject.CreateInstance<TerminalNode>();
+        node.displayText = TerminalText();
+        node.clearPreviousText = true;
+        __result = node;
     }
 
     // Runs for every scan node the HUD shows; creature nodes that match an

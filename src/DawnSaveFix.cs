@@ -1,0 +1,34 @@
+using System;
+using BepInEx.Bootstrap;
+using HarmonyLib;
+
+namespace BountyBoard
+{
+    // DawnLib saves every unlocked upgrade by looking it up among the upgrades it knows, and
+    // throws for one registered elsewhere, which fails the game's whole save. The finalizer
+    // logs that and lets the save go on.
+    internal static class DawnSaveFix
+    {
+        internal const string DawnGuid = "com.github.teamxiaolan.dawnlib";
+
+        internal static void TryPatch(Harmony harmony)
+        {
+            if (!Chainloader.PluginInfos.TryGetValue(DawnGuid, out BepInEx.PluginInfo dawn)) return;
+            var t = dawn.Instance.GetType().Assembly.GetType("Dawn.Internal.UnlockableSaveDataHandler");
+            var m = t != null ? AccessTools.Method(t, "SaveAllUnlockables") : null;
+            if (m == null)
+            {
+                Plugin.Log.LogWarning("Bounty Board: couldn't find DawnLib's SaveAllUnlockables; saving may fail over the board.");
+                return;
+            }
+            harmony.Patch(m, finalizer: new HarmonyMethod(typeof(DawnSaveFix), nameof(Finalizer)));
+        }
+
+        static Exception Finalizer(Exception __exception)
+        {
+            if (__exception != null)
+                Plugin.Log.LogWarning("Bounty Board: DawnLib's upgrade save failed (" + __exception.Message + "); the game's save goes on.");
+            return null;
+        }
+    }
+}
