@@ -83,6 +83,7 @@ namespace Example
             {
                 case "terminal" when w.Length > 1:
                     Say(Scene.Terminal.Submit(rest));
+                    Say($"(credits: ${Scene.Terminal.groupCredits})");
                     break;
                 case "credits" when host && number:
                     Scene.Terminal.SyncGroupCreditsClientRpc(n, 0);
@@ -91,6 +92,7 @@ namespace Example
                 case "land" when host && w.Length > 1:
                     var moon = sor.levels.FirstOrDefault(l => l.PlanetName.ToLowerInvariant().Contains(name));
                     if (moon == null) { Say("No such moon."); break; }
+                    if (!sor.inShipPhase) { Say("The ship isn't in orbit."); break; }
                     sor.ChangeLevel(moon.levelID);
                     sor.overrideRandomSeed = number;
                     sor.overrideSeedNumber = n;
@@ -137,7 +139,8 @@ namespace Example
                 case "leave" when host && (w.Length == 1 || rest == "auto"):
                     if (!sor.shipHasLanded) { Say("The ship isn't landed."); break; }
                     if (rest == "auto") sor.ShipLeaveAutomatically(); else sor.ShipLeave();
-                    Wait(1f);
+                    // The take-off takes a while before the ship has left.
+                    Wait(2f);
                     sor.ShipHasLeft();
                     break;
                 case "wait" when w.Length == 2 && float.TryParse(w[1], out var seconds):

@@ -203,11 +203,14 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public RenderTexture targetTexture { get; set; }
 
-        // Carries the text of every active TextMeshProUGUI under this camera's object into the target.
+        // Carries the text of every active TextMeshProUGUI under this camera's object, and the name
+        // of every picture there in brackets, into the target.
         public void Render()
         {
             if (targetTexture == null) return;
-            targetTexture.Texts = GetComponentsInChildren<TMPro.TextMeshProUGUI>().Select(t => t.text ?? "").ToList();
+            targetTexture.Texts = GetComponentsInChildren<UI.Graphic>()
+                .Select(g => g is TMPro.TextMeshProUGUI t ? t.text ?? "" : g is UI.RawImage i ? $"[{i.texture?.name}]" : null)
+                .Where(t => t != null).ToList();
         }
     }
 
