@@ -55,7 +55,8 @@ namespace Example
             var nm = new NetworkManager { Port = port };
             if (host) nm.StartHost(); else nm.StartClient();
             Scene.Build(Has("zenlebex.lethalcompany.heavyscrap"));
-            Wait(Step);
+            // Joining takes a moment, long enough for the plug-ins to see the new lobby.
+            Wait(1f);
         }
 
         public static void Wait(float seconds)
@@ -120,7 +121,7 @@ namespace Example
                     Say($"The clock shows {clock:hh\\:mm}.");
                     break;
                 case "vault" when Has("zenlebex.lethalcompany.vault") && (w.Length == 1 || rest == "open"):
-                    Vault.Puzzle.Current ??= new Vault.Snapshot { Seed = sor.randomMapSeed, Tile = 7 };
+                    if (Vault.Puzzle.Current?.Seed != sor.randomMapSeed) Vault.Puzzle.Current = new Vault.Snapshot { Seed = sor.randomMapSeed, Tile = 7 };
                     if (rest == "open") Vault.Puzzle.Current.Door = Vault.Gate.Open;
                     Say(rest == "open" ? "The Vault's gate opens." : "Today's safe is there.");
                     break;

@@ -51,10 +51,14 @@ namespace LethalLib.Modules
             e.Order.itemCost = e.Price;
         }
 
+        // A new round's ship starts without the upgrade.
         internal static void AddToRound(StartOfRound __instance)
         {
             foreach (var e in Registered)
+            {
+                e.Item.hasBeenUnlockedByPlayer = false;
                 if (!__instance.unlockablesList.unlockables.Contains(e.Item)) __instance.unlockablesList.unlockables.Add(e.Item);
+            }
         }
 
         internal static void AddToTerminal(Terminal __instance)
