@@ -167,7 +167,7 @@ namespace Example
             if (what == "")
             {
                 foreach (var r in MenuApi.Rows)
-                    Say($"{(r.Tuning ? "[tuning] " : "")}{r.Label}{(r.Entry != null ? " = " + r.Entry.BoxedValue : " (button)")}{(r.Restricted ? " (host)" : "")}");
+                    Say($"{(r.Tuning ? "[tuning] " : "")}{r.Label}{(r.Entry != null ? " = " + r.Entry.BoxedValue : " (button)")}{(r.Restricted ? " (host)" : "")}{(r.Tooltip != null ? ": " + r.Tooltip : "")}");
                 return;
             }
             int eq = what.IndexOf('=');

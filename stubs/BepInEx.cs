@@ -122,8 +122,6 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        public string Section { get; internal set; }
-        public string Key { get; internal set; }
         public ConfigDescription Description { get; internal set; }
         public abstract Type SettingType { get; }
         public abstract object BoxedValue { get; set; }
@@ -189,7 +187,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
-            var e = new ConfigEntry<T> { Section = section, Key = key, Description = description ?? new ConfigDescription("") };
+            var e = new ConfigEntry<T> { Description = description ?? new ConfigDescription("") };
             e.Value = defaultValue;
             if (_saved.TryGetValue(section + "|" + key, out var text)) e.SetSerializedValue(text);
             e.File = this;

@@ -41,7 +41,7 @@ public class UnlockableItem
 {
     public string unlockableName;
     public int unlockableType;
-    public bool alwaysInStock, IsPlaceable, spawnPrefab, hasBeenUnlockedByPlayer, alreadyUnlocked;
+    public bool alwaysInStock, IsPlaceable, spawnPrefab, hasBeenUnlockedByPlayer;
     public int maxNumber;
 }
 

@@ -30,7 +30,6 @@ namespace Unity.Netcode
         public bool IsListening { get; private set; }
         public bool IsServer { get; private set; }
         public bool IsHost => IsServer;
-        public bool IsClient { get; private set; }
         public bool IsConnectedClient { get; private set; }
         public ulong LocalClientId { get; private set; }
         public IReadOnlyList<ulong> ConnectedClientsIds => new List<ulong>(_ids);
@@ -53,7 +52,7 @@ namespace Unity.Netcode
         {
             _listener = new TcpListener(IPAddress.Loopback, Port);
             _listener.Start();
-            IsServer = IsClient = IsListening = IsConnectedClient = true;
+            IsServer = IsListening = IsConnectedClient = true;
             LocalClientId = ServerClientId;
             _ids.Add(ServerClientId);
             CustomMessagingManager = new CustomMessagingManager(this);
@@ -70,7 +69,7 @@ namespace Unity.Netcode
             // The host's first frame is this client's id.
             LocalClientId = peer.Reader.ReadUInt64();
             _peers[ServerClientId] = peer;
-            IsClient = IsListening = IsConnectedClient = true;
+            IsListening = IsConnectedClient = true;
             CustomMessagingManager = new CustomMessagingManager(this);
             new Thread(() => Receive(ServerClientId, peer)) { IsBackground = true }.Start();
             _inbox.Enqueue((LocalClientId, null, null));
@@ -196,7 +195,6 @@ namespace Unity.Netcode
         public void WriteValueSafe(byte v) { _w.Write(v); Check(); }
         public void WriteValueSafe(bool v) { _w.Write(v); Check(); }
         public void WriteValueSafe(int v) { _w.Write(v); Check(); }
-        public void WriteValueSafe(ulong v) { _w.Write(v); Check(); }
         public void WriteValueSafe(string v) { _w.Write(v); Check(); }
         public void WriteValueSafe(Vector3 v) { _w.Write(v.x); _w.Write(v.y); _w.Write(v.z); Check(); }
         public byte[] ToArray() => _ms.ToArray();
@@ -210,7 +208,6 @@ namespace Unity.Netcode
         public void ReadValueSafe(out byte v) => v = _r.ReadByte();
         public void ReadValueSafe(out bool v) => v = _r.ReadBoolean();
         public void ReadValueSafe(out int v) => v = _r.ReadInt32();
-        public void ReadValueSafe(out ulong v) => v = _r.ReadUInt64();
         public void ReadValueSafe(out string v) => v = _r.ReadString();
         public void ReadValueSafe(out Vector3 v) => v = new Vector3(_r.ReadSingle(), _r.ReadSingle(), _r.ReadSingle());
     }

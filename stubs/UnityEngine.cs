@@ -12,8 +12,6 @@ namespace UnityEngine
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
-        public static Vector2 zero => new Vector2(0f, 0f);
-        public static Vector2 one => new Vector2(1f, 1f);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
@@ -30,9 +28,7 @@ namespace UnityEngine
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static Vector3 down => new Vector3(0f, -1f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
-        public static Vector3 back => new Vector3(0f, 0f, -1f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
-        public static Vector3 left => new Vector3(-1f, 0f, 0f);
 
         public float this[int i]
         {
@@ -88,7 +84,6 @@ namespace UnityEngine
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
         public static Quaternion LookRotation(Vector3 forward, Vector3 up)
         {
             Vector3 f = forward.normalized;
@@ -159,19 +154,11 @@ namespace UnityEngine
 
         public void Expand(float amount) { size += new Vector3(amount, amount, amount); }
 
-        public bool Intersects(Bounds o)
-        {
-            Vector3 a0 = min, a1 = max, b0 = o.min, b1 = o.max;
-            return a0.x <= b1.x && a1.x >= b0.x && a0.y <= b1.y && a1.y >= b0.y && a0.z <= b1.z && a1.z >= b0.z;
-        }
-
         public void SetMinMax(Vector3 lo, Vector3 hi) { center = (lo + hi) * 0.5f; size = hi - lo; }
-        public override string ToString() => "Center: " + center + ", Extents: " + extents;
     }
 
     public static class Mathf
     {
-        public const float PI = (float)Math.PI;
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
@@ -183,14 +170,11 @@ namespace UnityEngine
         // Math.Round rounds halves to even, as Unity does.
         public static int RoundToInt(float f) => (int)Math.Round(f);
         public static float Abs(float f) => Math.Abs(f);
-        public static int Abs(int i) => Math.Abs(i);
-        public static float Sqrt(float f) => (float)Math.Sqrt(f);
     }
 
     public static class Random
     {
         static System.Random _r = new System.Random();
-        public static void InitState(int seed) { _r = new System.Random(seed); }
         public static int Range(int min, int maxExclusive) => maxExclusive <= min ? min : _r.Next(min, maxExclusive);
         public static float Range(float min, float max) => min + (float)_r.NextDouble() * (max - min);
     }
@@ -208,7 +192,6 @@ namespace UnityEngine
 
         public virtual string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => _id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
         // A destroyed object equals null, as in Unity.
@@ -232,7 +215,6 @@ namespace UnityEngine
             else if (obj is Component c) c.Kill();
             else obj._destroyed = true;
         }
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
 
         public static void DontDestroyOnLoad(Object obj)
         {
@@ -319,7 +301,6 @@ namespace UnityEngine
             return default;
         }
         public Component GetComponent(Type type) => _comps.FirstOrDefault(type.IsInstanceOfType);
-        public T[] GetComponents<T>() => _comps.OfType<T>().ToArray();
 
         void Collect<T>(List<T> into, bool inactive, bool first)
         {
@@ -382,7 +363,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => _go.GetComponent<T>();
         public Component GetComponent(Type type) => _go.GetComponent(type);
-        public T[] GetComponents<T>() => _go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => _go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => _go.GetComponentInParent<T>(includeInactive);
@@ -438,8 +418,6 @@ namespace UnityEngine
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t._parent != null) t = t._parent; return t; } }
-        public int childCount => _children.Count;
-        public Transform GetChild(int index) => _children[index];
 
         public void SetParent(Transform p, bool worldPositionStays = true)
         {

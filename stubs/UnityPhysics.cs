@@ -35,7 +35,7 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = ~(1 << 2), AllLayers = ~0;
+        public const int DefaultRaycastLayers = ~(1 << 2);
 
         // Enabled colliders on active objects whose layer is in the mask.
         static List<Collider> Candidates(int mask, QueryTriggerInteraction q)
@@ -47,10 +47,6 @@ namespace UnityEngine
                     l.Add(col);
             return l;
         }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
         // The nearest hit within maxDistance; a box the ray starts inside is never hit.
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,

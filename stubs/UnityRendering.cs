@@ -97,7 +97,6 @@ namespace UnityEngine
     {
         // Textures, colours and floats by property name.
         readonly Dictionary<string, object> _props = new Dictionary<string, object>();
-        readonly HashSet<string> _kw = new HashSet<string>();
 
         public Shader shader { get; set; }
         public Material(Shader shader) { this.shader = shader; }
@@ -106,7 +105,6 @@ namespace UnityEngine
             name = source.name;
             shader = source.shader;
             _props = new Dictionary<string, object>(source._props);
-            _kw = new HashSet<string>(source._kw);
         }
 
         // A stand-in shader has every property.
@@ -114,13 +112,8 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) { _props[name] = value; }
         public Texture GetTexture(string name) => _props.TryGetValue(name, out object v) ? v as Texture : null;
         public void SetColor(string name, Color value) { _props[name] = value; }
-        public Color GetColor(string name) => _props.TryGetValue(name, out object v) && v is Color c ? c : default;
         public void SetFloat(string name, float value) { _props[name] = value; }
-        public float GetFloat(string name) => _props.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public void EnableKeyword(string keyword) { _kw.Add(keyword); }
-        public void DisableKeyword(string keyword) { _kw.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) => _kw.Contains(keyword);
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public void DisableKeyword(string keyword) { }
     }
 
     public enum TextureFormat { ARGB32 = 5, RGB24 = 3, RGBA32 = 4 }
@@ -234,7 +227,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
@@ -333,8 +325,6 @@ namespace TMPro
     }
 
     public class TextMeshProUGUI : TMP_Text { }
-
-    public class TextMeshPro : TMP_Text { }
 
     public class TMP_InputField : MonoBehaviour
     {
