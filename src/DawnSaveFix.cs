@@ -13,9 +13,8 @@ namespace BountyBoard
 
         internal static void TryPatch(Harmony harmony)
         {
-            if (!Chainloader.PluginInfos.TryGetValue(DawnGuid, out BepInEx.PluginInfo dawn)) return;
-            var t = dawn.Instance.GetType().Assembly.GetType("Dawn.Internal.UnlockableSaveDataHandler");
-            var m = t != null ? AccessTools.Method(t, "SaveAllUnlockables") : null;
+            if (!Chainloader.PluginInfos.ContainsKey(DawnGuid)) return;
+            var m = AccessTools.Method("Dawn.Internal.UnlockableSaveDataHandler:SaveAllUnlockables");
             if (m == null)
             {
                 Plugin.Log.LogWarning("Bounty Board: couldn't find DawnLib's SaveAllUnlockables; saving may fail over the board.");
