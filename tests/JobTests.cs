@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Text;
 using System.Threading;
 using Example;
@@ -14,6 +13,10 @@ namespace Tests
     // One test a job, through the example's game.
     public class JobTests : Lobby
     {
+        // The example started as its own process, the way a player starts it.
+        static Process Example(string args) => Process.Start(new ProcessStartInfo("dotnet", $"\"{typeof(Game).Assembly.Location}\" {args}")
+            { RedirectStandardInput = true, RedirectStandardOutput = true });
+
         [Fact]
         public void Load()
         {
@@ -149,12 +152,9 @@ namespace Tests
             Game.RealTime = true;
             Buy();
             Run("land experimentation 1234", "vault", "wait 2");
-            var example = Path.ChangeExtension(typeof(Game).Assembly.Location, ".dll");
-            var client = new Process { StartInfo = new ProcessStartInfo("dotnet", $"\"{example}\" client --port {Port}")
-                { RedirectStandardInput = true, RedirectStandardOutput = true } };
+            var client = Example($"client --port {Port}");
             var seen = new StringBuilder();
             client.OutputDataReceived += (_, e) => { lock (seen) seen.AppendLine(e.Data); };
-            client.Start();
             client.BeginOutputReadLine();
             string Until(string what)
             {
@@ -209,9 +209,7 @@ namespace Tests
         [Fact]
         public void RunsWithoutTheSoftDependencies()
         {
-            var example = typeof(Game).Assembly.Location;
-            var p = Process.Start(new ProcessStartInfo("dotnet", $"\"{example}\" host --port {Port + 5000} --without heavy,vault,newship,modmenu,dawnlib")
-                { RedirectStandardInput = true, RedirectStandardOutput = true });
+            var p = Example($"host --port {Port + 5000} --without heavy,vault,newship,modmenu,dawnlib");
             p.StandardInput.Write("credits 1000\nterminal buy bounty\nterminal confirm\nheavy\nvault\nland experimentation 1\nwait 2\nsave\nquit\n");
             var log = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
