@@ -147,24 +147,29 @@ public class StartOfRound : NetworkBehaviour
         };
     }
 
-    static void Send(string name, ulong to, params int[] values)
+    internal static void Send(string name, ulong to, params int[] values)
     {
         using var w = new FastBufferWriter(64, Allocator.Temp);
         foreach (int v in values) w.WriteValueSafe(v);
         NetworkManager.Singleton.CustomMessagingManager.SendNamedMessage(name, to, w);
     }
 
+    // From the host to every other player.
+    internal static void SendToClients(string name, params int[] values)
+    {
+        foreach (var id in NetworkManager.Singleton.ConnectedClientsIds)
+            if (id != NetworkManager.ServerClientId) Send(name, id, values);
+    }
+
     // On the host: sets the credits and unlocks the upgrade for every player. From a client it
     // goes to the host.
     public void BuyShipUnlockableServerRpc(int unlockableID, int newGroupCreditsAmount)
     {
-        var nm = NetworkManager.Singleton;
         if (!IsServer) { Send(Buy, NetworkManager.ServerClientId, unlockableID, newGroupCreditsAmount); return; }
         unlockablesList.unlockables[unlockableID].hasBeenUnlockedByPlayer = true;
         var t = FindObjectOfType<Terminal>();
         t.SyncGroupCreditsClientRpc(newGroupCreditsAmount, t.numberOfItemsInDropship);
-        foreach (var id in nm.ConnectedClientsIds)
-            if (id != NetworkManager.ServerClientId) Send(Unlock, id, unlockableID);
+        SendToClients(Unlock, unlockableID);
     }
 
     public void ChangeLevel(int levelID) => currentLevel = levels.First(l => l.levelID == levelID);
@@ -220,15 +225,7 @@ public class Terminal : NetworkBehaviour
     public void SyncGroupCreditsClientRpc(int newGroupCredits, int numItemsInShip)
     {
         groupCredits = newGroupCredits;
-        var nm = NetworkManager.Singleton;
-        if (nm == null || !nm.IsServer) return;
-        foreach (var id in nm.ConnectedClientsIds)
-        {
-            if (id == NetworkManager.ServerClientId) continue;
-            using var w = new FastBufferWriter(8, Allocator.Temp);
-            w.WriteValueSafe(newGroupCredits);
-            nm.CustomMessagingManager.SendNamedMessage(Credits, id, w);
-        }
+        if (IsServer) StartOfRound.SendToClients(Credits, newGroupCredits);
     }
 
     // A player types a line and presses enter; returns the node's text as the screen shows it.
