@@ -18,7 +18,7 @@ namespace Example
   terminal <words>       type into the terminal (BUY BOUNTY, CONFIRM, INFO BOUNTY, CONTRACTS, ...)
   credits <n>            the host sets the group credits
   land <moon> [seed]     land on a moon (experimentation, assurance, gordion)
-  bring <item> [value]   carry a piece of scrap aboard;  heavy [value]: a Heavy Scrap item
+  bring <item> [value]   the host carries scrap aboard;  heavy [value]: a Heavy Scrap item
   scan <creature>        scan a creature
   clock <HH:MM>          set the day's clock
   vault | vault open     today's safe is there | its gate opens
@@ -99,13 +99,13 @@ namespace Example
                     sor.overrideSeedNumber = n;
                     sor.StartGame();
                     break;
-                case "bring" when w.Length > 1:
+                case "bring" when host && w.Length > 1:
                     var item = Scene.FindItem(name);
                     if (item == null) { Say("No such scrap."); break; }
                     Scene.Bring(item, number ? n : 30);
                     Say($"A {item.itemName} (${(number ? n : 30)}) is aboard.");
                     break;
-                case "heavy" when Has("zenlebex.lethalcompany.heavyscrap"):
+                case "heavy" when host && Has("zenlebex.lethalcompany.heavyscrap"):
                     Scene.Bring(Scene.FindItem("steel beam"), number ? n : 60);
                     Say("A Heavy Scrap item is aboard.");
                     break;

@@ -444,6 +444,8 @@ internal static class Contracts
                     }
                     break;
             }
+            if (c.Have != before)
+                Plugin.Debug($"{c.Title}: {c.Progress}");
             // A change in progress alone is also broadcast, so clients' tallies stay current.
             changed |= c.Have != before;
         }

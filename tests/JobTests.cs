@@ -230,10 +230,13 @@ namespace Tests
         }
 
         [Fact]
-        public void VerboseLogShowsTheProbe()
+        public void VerboseLogShowsTheProbeAndProgress()
         {
-            Assert.DoesNotContain("wall probe", Buy());
-            var log = Run("menu Verbose log = true", "menu Find the board's wall again", "hull", "wait 8");
+            var quiet = Buy() + Run("land experimentation 4242", "wait 2", "bring large axle 40", "wait 1.5");
+            Assert.DoesNotContain("wall probe", quiet);
+            Assert.DoesNotContain("COLLECTION ORDER: 1 / 3 aboard", quiet);
+            var log = Run("menu Verbose log = true", "bring large axle 40", "wait 1.5", "menu Find the board's wall again", "hull", "wait 8");
+            Assert.Contains("Bounty Board: COLLECTION ORDER: 2 / 3 aboard", log);
             Assert.Contains("Bounty Board: wall probe: ", log);
             Assert.Contains("Bounty Board: board up at ship", log);
         }
