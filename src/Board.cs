@@ -30,12 +30,16 @@ internal static class Board
     private static readonly Texture2D[] _faceTex = new Texture2D[4];
     private static readonly string[] _faceKey = new string[4];
     private static readonly string[] _wantKey = new string[4];
+    private static readonly List<Material> _materials = new List<Material>();
     internal static bool Built => Root != null;
 
     internal static void Remove()
     {
         if (Root != null) GameObject.Destroy(Root);
         Root = null;
+        // The board's own materials go with it, even when its objects went with an old ship.
+        foreach (Material m in _materials) GameObject.Destroy(m);
+        _materials.Clear();
         for (int s = 0; s < 4; s++)
         {
             // Clearing the keys makes the next build redraw all four faces, even if the contracts
@@ -238,15 +242,19 @@ internal static class Board
             .Select(r => r.sharedMaterial).FirstOrDefault(m => m != null && m.shader != null && m.shader.name == "HDRP/Lit");
         if (any != null) return any;
         Shader fallback = Shader.Find("HDRP/Lit");
-        // May return null, in which case Mat falls back to the Standard shader.
-        return fallback != null ? new Material(fallback) : null;
+        // May return null, in which case Mat falls back to the Standard shader. A material made
+        // here is the board's own, and Remove destroys it.
+        Material made = fallback != null ? new Material(fallback) : null;
+        if (made != null) _materials.Add(made);
+        return made;
     }
 
     private static Material Mat(Material src, string name, Texture tex, Color tint, float smooth)
     {
         // Each part gets its own copy, so setting its colour and maps never touches a material the
-        // ship uses.
+        // ship uses. Remove destroys the copies.
         Material m = src != null ? new Material(src) : new Material(Shader.Find("Standard"));
+        _materials.Add(m);
         m.name = "BountyBoard." + name;
         // Strip the source's detail maps: its own surface bumps would fight the printed card.
         foreach (string k in new[] { "_NORMALMAP", "_NORMALMAP_TANGENT_SPACE", "_MASKMAP", "_DETAIL_MAP",

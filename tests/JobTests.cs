@@ -124,7 +124,10 @@ namespace Tests
             log = Run("wall", "wait 8", "board");
             Assert.Contains("the board's wall is gone", log);
             Assert.Contains("facing (-1.00, 0.00, 0.00)", log);
+            // A rebuild destroys the old board's material copies.
+            var old = Array.ConvertAll(BountyBoard.Board.Root.GetComponentsInChildren<UnityEngine.MeshRenderer>(), r => r.sharedMaterial);
             Assert.Contains("hull changed", Run("hull", "wait 3"));
+            Assert.All(old, m => Assert.True(m == null));
         }
 
         [Fact]
