@@ -16,8 +16,8 @@ internal static class Board
 {
     private static readonly Vector3 Spot = new Vector3(0f, 3300f, 0f);
     private const int Layer = 5;
-    private const float FaceW = 512f;
-    private const float FaceH = 706.2069f;
+    private const int FaceW = 512;
+    private const float FaceH = FaceW * Art.CardH / Art.CardW;
     private static readonly Color Ink = new Color(0.11f, 0.11f, 0.15f);
     private static readonly Color Red = new Color(0.55f, 0.07f, 0.05f);
 
@@ -131,15 +131,15 @@ internal static class Board
             _cards[i].gameObject.SetActive(c != null);
         }
         // Redraw only a face that changed.
-        for (int s2 = 0; s2 < 4; s2++)
+        for (int slot = 0; slot < 4; slot++)
         {
-            if (_wantKey[s2] == null || _wantKey[s2] == _faceKey[s2]) continue;
-            _faceKey[s2] = _wantKey[s2];
-            Texture2D old = _faceTex[s2];
-            // s.Cards[s2] is in range here, because a card key is non-null only when the slot
+            if (_wantKey[slot] == null || _wantKey[slot] == _faceKey[slot]) continue;
+            _faceKey[slot] = _wantKey[slot];
+            Texture2D old = _faceTex[slot];
+            // s.Cards[slot] is in range here, because a card key is non-null only when the slot
             // index is below Cards.Count.
-            _faceTex[s2] = s2 == 3 ? RenderHeader(s) : RenderCard(s.Cards[s2], s.Day, s2);
-            SetMap((s2 == 3 ? _head : _cards[s2]).sharedMaterial, _faceTex[s2]);
+            _faceTex[slot] = slot == 3 ? RenderHeader(s) : RenderCard(s.Cards[slot], s.Day, slot);
+            SetMap((slot == 3 ? _head : _cards[slot]).sharedMaterial, _faceTex[slot]);
             // The old texture is destroyed only after the material points at the new one, so the
             // material never holds a destroyed texture.
             if (old != null) GameObject.Destroy(old);
@@ -292,18 +292,18 @@ internal static class Board
         return TMP_Settings.defaultFontAsset;
     }
 
-    private sealed class Canvas2
+    private sealed class FaceCanvas
     {
         internal GameObject Root;
         internal Camera Cam;
         internal RenderTexture Rt;
-        internal Transform C;
+        internal Transform Canvas;
         internal int W, H;
     }
 
-    private static Canvas2 Begin(int w, int h)
+    private static FaceCanvas Begin(int w, int h)
     {
-        Canvas2 k = new Canvas2 { W = w, H = h };
+        FaceCanvas k = new FaceCanvas { W = w, H = h };
         k.Rt = new RenderTexture(w, h, 24, RenderTextureFormat.ARGB32);
         k.Rt.Create();
         k.Root = new GameObject("BountyBoard.Face") { layer = Layer };
@@ -338,11 +338,11 @@ internal static class Board
         // With the reference resolution equal to the texture size, canvas units are texture
         // pixels.
         sc.referenceResolution = new Vector2(w, h);
-        k.C = cg.transform;
+        k.Canvas = cg.transform;
         return k;
     }
 
-    private static Texture2D End(Canvas2 k, string name)
+    private static Texture2D End(FaceCanvas k, string name)
     {
         // Every object under the face, whatever created it, is put on the camera's layer before
         // the shot.
@@ -358,10 +358,10 @@ internal static class Board
         RenderTexture.active = k.Rt;
         // Mipmapped, with Apply(true) building the mips, so trilinear filtering has levels to
         // blend.
-        Texture2D t2 = new Texture2D(k.W, k.H, TextureFormat.RGB24, true)
+        Texture2D tex = new Texture2D(k.W, k.H, TextureFormat.RGB24, true)
             { name = name, filterMode = FilterMode.Trilinear, anisoLevel = 8, wrapMode = TextureWrapMode.Clamp };
-        t2.ReadPixels(new Rect(0, 0, k.W, k.H), 0, 0);
-        t2.Apply(true);
+        tex.ReadPixels(new Rect(0, 0, k.W, k.H), 0, 0);
+        tex.Apply(true);
         RenderTexture.active = prev;
         k.Cam.targetTexture = null;
         k.Rt.Release();
@@ -369,16 +369,16 @@ internal static class Board
         UnityEngine.Object.Destroy(k.Root);
         // The texture returned belongs to the caller. Tick destroys it when a new face replaces
         // it.
-        return t2;
+        return tex;
     }
 
     /// <summary>Aged-paper backing: same scuffs, different crop each card.</summary>
-    private static void Paper(Canvas2 k, int seed, float aspect)
+    private static void Paper(FaceCanvas k, int seed, float aspect)
     {
         // A fixed seed means the same card redraws with the same backing.
         System.Random r = new System.Random(seed);
         GameObject pg = new GameObject("Paper", typeof(RectTransform)) { layer = Layer };
-        pg.transform.SetParent(k.C, worldPositionStays: false);
+        pg.transform.SetParent(k.Canvas, worldPositionStays: false);
         RectTransform pr = (RectTransform)pg.transform;
         pr.anchorMin = pr.anchorMax = new Vector2(0.5f, 0.5f);
         // 12% oversize keeps the corners covered under the tilt of up to 2 degrees.
@@ -387,15 +387,15 @@ internal static class Board
         pr.localRotation = Quaternion.Euler(0f, 0f, (float)(r.NextDouble() * 4.0 - 2.0));
         RawImage img = pg.AddComponent<RawImage>();
         img.texture = Art.Paper;
-        float sc = 0.55f + 0.2f * (float)r.NextDouble();               // crop width
+        float cropW = 0.55f + 0.2f * (float)r.NextDouble();
         // For a card (aspect 706/512 ≈ 1.38), a crop width of 0.55 gives height 0.76, and 0.75
         // would give 1.03, capped to 0.98.
-        float w = Mathf.Min(0.98f, sc * aspect);                        // crop height, by the face's aspect
+        float cropH = Mathf.Min(0.98f, cropW * aspect);                 // by the face's aspect
         bool flip = r.Next(2) == 0;
-        float dx = (float)r.NextDouble() * (1f - sc);
-        float dy = (float)r.NextDouble() * (1f - w);
-        // A negative width mirrors the crop horizontally, starting from its right edge at dx + sc.
-        img.uvRect = flip ? new Rect(dx + sc, dy, -sc, w) : new Rect(dx, dy, sc, w);
+        float dx = (float)r.NextDouble() * (1f - cropW);
+        float dy = (float)r.NextDouble() * (1f - cropH);
+        // A negative width mirrors the crop horizontally, starting from its right edge at dx + cropW.
+        img.uvRect = flip ? new Rect(dx + cropW, dy, -cropW, cropH) : new Rect(dx, dy, cropW, cropH);
         img.raycastTarget = false;
     }
 
@@ -442,11 +442,11 @@ internal static class Board
 
     private static Texture2D RenderCard(Contract c, int day, int slot)
     {
-        int w = 512, h = Mathf.RoundToInt(FaceH);
-        Canvas2 k = Begin(w, h);
+        int w = FaceW, h = Mathf.RoundToInt(FaceH);
+        FaceCanvas k = Begin(w, h);
         // Example: day 2, slot 1, kind 0 gives seed 62 + 977 = 1039.
         Paper(k, day * 31 + slot * 977 + (int)c.Kind, (float)h / w);
-        Transform parent = k.C;
+        Transform parent = k.Canvas;
 
         // A 456 px text column, leaving 28 px margins on a 512 px face.
         float inner = w - 56;
@@ -490,14 +490,13 @@ internal static class Board
 
     private static Texture2D RenderHeader(BoardState s)
     {
-        // Rounds to 139 px.
-        int w = 1024, h = Mathf.RoundToInt(138.97144f);
-        Canvas2 k = Begin(w, h);
+        // The header's own aspect; rounds to 139 px.
+        int w = 1024, h = Mathf.RoundToInt(w * Art.HeadH / Art.HeadW);
+        FaceCanvas k = Begin(w, h);
         Paper(k, s.Day * 7 + 5, (float)h / w);
-        Transform parent = k.C;
-        string moon = s.Day == 0 ? "" : s.Moon;
+        Transform parent = k.Canvas;
         Text(parent, "COMPANY BOUNTIES", 64, Red, TextAlignmentOptions.Center, 6, w - 60, 76, 30, FontStyles.Bold);
-        Text(parent, s.Day == 0 ? "contracts are pinned when you land" : moon.ToUpperInvariant(), 34, Ink,
+        Text(parent, s.Day == 0 ? "contracts are pinned when you land" : s.Moon.ToUpperInvariant(), 34, Ink,
             TextAlignmentOptions.Center, 84, w - 60, 46, 18);
         return End(k, "BountyBoard.Header");
     }
@@ -506,7 +505,7 @@ internal static class Board
     /// <summary>A world point to stay clear of, with its radius and a name for the log.</summary>
     private struct Avoid { public Vector3 P; public float R; public string Name; }
 
-    private static void An(Component c, float r, string name, ref List<Avoid> a)
+    private static void AddAvoid(Component c, float r, string name, List<Avoid> a)
     {
         if (c != null) a.Add(new Avoid { P = c.transform.position, R = r, Name = name });
     }
@@ -531,15 +530,15 @@ internal static class Board
     private static List<Avoid> AvoidPoints(StartOfRound sor)
     {
         var a = new List<Avoid>();
-        An(UnityEngine.Object.FindObjectOfType<HangarShipDoor>(), 2.2f, "door", ref a);
-        An(UnityEngine.Object.FindObjectOfType<Terminal>(), 1.5f, "terminal", ref a);
-        An(UnityEngine.Object.FindObjectOfType<StartMatchLever>(), 1.3f, "lever", ref a);
-        An(UnityEngine.Object.FindObjectOfType<ItemCharger>(), 1f, "charger", ref a);
-        foreach (var t in UnityEngine.Object.FindObjectsOfType<ShipTeleporter>()) An(t, 1f, "teleporter", ref a);
-        foreach (var s in UnityEngine.Object.FindObjectsOfType<UnlockableSuit>()) An(s, 1.1f, "suit rack", ref a);
+        AddAvoid(UnityEngine.Object.FindObjectOfType<HangarShipDoor>(), 2.2f, "door", a);
+        AddAvoid(UnityEngine.Object.FindObjectOfType<Terminal>(), 1.5f, "terminal", a);
+        AddAvoid(UnityEngine.Object.FindObjectOfType<StartMatchLever>(), 1.3f, "lever", a);
+        AddAvoid(UnityEngine.Object.FindObjectOfType<ItemCharger>(), 1f, "charger", a);
+        foreach (var t in UnityEngine.Object.FindObjectsOfType<ShipTeleporter>()) AddAvoid(t, 1f, "teleporter", a);
+        foreach (var s in UnityEngine.Object.FindObjectsOfType<UnlockableSuit>()) AddAvoid(s, 1.1f, "suit rack", a);
         // A gun rack from another mod, found by its type's name.
         foreach (var p in UnityEngine.Object.FindObjectsOfType<PlaceableShipObject>())
-            if (p != null && p.GetType().Name == "GunRackMount") An(p, 1.3f, "gun rack", ref a);
+            if (p != null && p.GetType().Name == "GunRackMount") AddAvoid(p, 1.3f, "gun rack", a);
         var plaque = GameObject.Find("CrewAwards.Plaque");
         if (plaque != null) a.Add(new Avoid { P = plaque.transform.position, R = 1.1f, Name = "plaque" });
         // The ship's screens.
