@@ -234,9 +234,9 @@ internal static class Contracts
                 // Rarity is measured against the most common creature. With weights 10 and 40,
                 // picking the 10 gives 0.75, so t falls between 0.3125 and 0.5875. The commonest
                 // still gets 0.05 to 0.25.
-                var total = enemies.Max(p => p.Value);
+                var commonest = enemies.Max(p => p.Value);
                 // Rare things pay most. Even the commonest one is worth doing.
-                var rarity = 1f - Mathf.Clamp01((float)pick.Value / total);
+                var rarity = 1f - Mathf.Clamp01((float)pick.Value / commonest);
                 return new Contract
                 {
                     Kind = k,
@@ -281,18 +281,18 @@ internal static class Contracts
                 var lo = Mathf.Min(Plugin.CollectMin.Value, Plugin.CollectMax.Value);
                 var hi = Mathf.Max(Plugin.CollectMin.Value, Plugin.CollectMax.Value);
                 // This is 1 for the most common scrap. With bounds 2 and 6 and a weight of 20 out
-                // of 40, it gives 0.5, so the card needs 4, and hard2 = 0.5 × 0.6 + 0.5 × 0.4 =
-                // 0.5.
-                var rarity2 = Mathf.Clamp01((float)item.Value / items.Max(p => p.Value));
+                // of 40, it gives 0.5, so the card needs 4, and collectHard = 0.5 × 0.6 + 0.5 ×
+                // 0.4 = 0.5.
+                var commonness = Mathf.Clamp01((float)item.Value / items.Max(p => p.Value));
                 // Commoner scrap asks for more pieces.
-                var need = Mathf.Clamp(Mathf.RoundToInt(Mathf.Lerp(lo, hi, rarity2)), lo, hi);
-                var hard2 = (1f - rarity2) * 0.6f + (float)(need - lo) / Mathf.Max(1, hi - lo) * 0.4f;
+                var need = Mathf.Clamp(Mathf.RoundToInt(Mathf.Lerp(lo, hi, commonness)), lo, hi);
+                var collectHard = (1f - commonness) * 0.6f + (float)(need - lo) / Mathf.Max(1, hi - lo) * 0.4f;
                 return new Contract
                 {
                     Kind = k,
                     Target = item.Key,
                     Need = need,
-                    Reward = Reward(rng, 0.15f + 0.4f * hard2, 0.3f + 0.5f * hard2),
+                    Reward = Reward(rng, 0.15f + 0.4f * collectHard, 0.3f + 0.5f * collectHard),
                 };
         }
     }

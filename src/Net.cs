@@ -102,10 +102,8 @@ namespace BountyBoard
             // Up to 64 KiB; fragmented delivery lets the state exceed one packet.
             using (var w = new FastBufferWriter(1024, Allocator.Temp, 1 << 16))
             {
-                byte ver = Version;
-                w.WriteValueSafe(ver);
-                int price = Store.CurrentPrice;
-                w.WriteValueSafe(price);
+                w.WriteValueSafe(Version);
+                w.WriteValueSafe(Store.CurrentPrice);
                 w.WriteValueSafe(st.Rev);
                 w.WriteValueSafe(st.Day);
                 // A null moon is sent as "", so clients read an empty string, never null.
@@ -115,14 +113,11 @@ namespace BountyBoard
                 w.WriteValueSafe(st.Normal);
                 // The card count, kind and state each travel as one byte, so at most 255 cards fit
                 // on the wire.
-                ver = (byte)st.Cards.Count;
-                w.WriteValueSafe(ver);
+                w.WriteValueSafe((byte)st.Cards.Count);
                 foreach (var c in st.Cards)
                 {
-                    ver = (byte)c.Kind;
-                    w.WriteValueSafe(ver);
-                    ver = (byte)c.State;
-                    w.WriteValueSafe(ver);
+                    w.WriteValueSafe((byte)c.Kind);
+                    w.WriteValueSafe((byte)c.State);
                     w.WriteValueSafe(c.Target ?? "");
                     w.WriteValueSafe(c.Need);
                     w.WriteValueSafe(c.Have);
@@ -152,8 +147,8 @@ namespace BountyBoard
             r.ReadValueSafe(out st.Day);
             r.ReadValueSafe(out st.Moon);
             r.ReadValueSafe(out st.HasSpot);
-            r.ReadValueSafe(out Vector3 pos); st.Pos = pos;
-            r.ReadValueSafe(out Vector3 nrm); st.Normal = nrm;
+            r.ReadValueSafe(out st.Pos);
+            r.ReadValueSafe(out st.Normal);
             r.ReadValueSafe(out byte n);
             for (int i = 0; i < n; i++)
             {
