@@ -14,7 +14,7 @@ namespace BountyBoard;
 /// ship already wears for its fixtures.</summary>
 internal static class Board
 {
-    private static readonly Vector3 Spot = new Vector3(0f, 3300f, 0f);
+    private static readonly Vector3 FaceSpot = new Vector3(0f, 3300f, 0f);
     private const int Layer = 5;
     private const int FaceW = 512;
     private const float FaceH = FaceW * Art.CardH / Art.CardW;
@@ -145,7 +145,7 @@ internal static class Board
             if (old != null) GameObject.Destroy(old);
             // Only one face is drawn per call, so after a build the four faces fill in over four
             // ticks and show plain paper until then. It also means only one face canvas exists at
-            // a time, so faces sharing Spot and Layer never appear in each other's shot.
+            // a time, so faces sharing FaceSpot and Layer never appear in each other's shot.
             break;   // one face per tick keeps the frame cost flat
         }
     }
@@ -307,13 +307,13 @@ internal static class Board
         k.Rt = new RenderTexture(w, h, 24, RenderTextureFormat.ARGB32);
         k.Rt.Create();
         k.Root = new GameObject("BountyBoard.Face") { layer = Layer };
-        k.Root.transform.position = Spot;
+        k.Root.transform.position = FaceSpot;
         Camera cam = k.Cam = k.Root.AddComponent<Camera>();
         // Disabled so it renders only when End calls Render, never on its own each frame.
         cam.enabled = false;
         cam.clearFlags = CameraClearFlags.SolidColor;
         cam.backgroundColor = new Color(0.90f, 0.86f, 0.76f);
-        // Layer 5 is Unity's UI layer. The camera sees only the face objects parked at Spot.
+        // Layer 5 is Unity's UI layer. The camera sees only the face objects parked at FaceSpot.
         cam.cullingMask = 1 << Layer;
         cam.orthographic = true;
         cam.orthographicSize = 1f;

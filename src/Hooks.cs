@@ -43,10 +43,10 @@ namespace BountyBoard
                     Plugin.Log.LogWarning("Bounty Board: couldn't read the Vault mod's state; no Vault contracts.");
                 }
             }
-            if (Chainloader.PluginInfos.TryGetValue(NewShipGuid, out BepInEx.PluginInfo hull))
+            if (Chainloader.PluginInfos.TryGetValue(NewShipGuid, out BepInEx.PluginInfo newShip))
             {
-                var g = hull.Instance.GetType().Assembly.GetType("NewShip.Applier");
-                var mi = g != null ? AccessTools.PropertyGetter(g, "Instance") : null;
+                var applier = newShip.Instance.GetType().Assembly.GetType("NewShip.Applier");
+                var mi = applier != null ? AccessTools.PropertyGetter(applier, "Instance") : null;
                 // Binding only works if Instance is a static getter returning a GameObject.
                 if (mi != null) _hull = (Func<GameObject>)mi.CreateDelegate(typeof(Func<GameObject>));
             }
